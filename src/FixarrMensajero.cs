@@ -79,8 +79,8 @@ internal static class FixarrMensajero
                 MemoryStream respuesta = new MemoryStream();
                 int c;
                 while ((c = tubo.ReadByte()) != -1 && c != 10) respuesta.WriteByte((byte)c);
-                string linda = Encoding.UTF8.GetString(respuesta.ToArray()).Trim();
-                Escribir(salida, linda.StartsWith("{") ? linda : "{\"ok\":false,\"error\":\"sin_respuesta\"}");
+                string contestacion = Encoding.UTF8.GetString(respuesta.ToArray()).Trim();
+                Escribir(salida, contestacion.StartsWith("{") ? contestacion : "{\"ok\":false,\"error\":\"sin_respuesta\"}");
             }
         } catch {
             Escribir(salida, "{\"ok\":false,\"error\":\"fallo\"}");
